@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Data.Common;
+using System.Net.Sockets;
+
+using MDFe.Apollo;
+
+using MDFeApollo_api;
+
+namespace MDFe.Apollo
+{
+	public class BancoDados
+	{
+		//*********** PROPERTIES ***********
+
+		public static DbProviderFactory Fabrica { get; set; }
+		public static DbConnection Conexao { get; set; }
+
+		//***********************************************************
+		//*** Conecta á base de dados ***********************************
+		//***********************************************************
+		
+        public static void Conecta(String tipo, String host, String banco, String usuario, String senha,StreamWriter log)
+		{
+            MDFeApollo_api.Log.GravaLog("Conectando ao banco");
+            if(log != null) lock(log) { log.WriteLine("Conectando ao banco de dados {0} host={1} banco={2} usuario={3}",tipo,host,banco,usuario); }
+			
+			Fabrica = null;
+			
+			string prefixo = "?";
+			string conn2 = "?";
+
+			switch (tipo[0])
+			{
+                case 'S':
+					prefixo = "System.Data.SqlClient";
+                    conn2 = string.Format("Data Source={0};Initial Catalog={1};User Id={2};Password={3};MultipleActiveResultSets=true", host, banco, usuario, senha);
+                    MDFeApollo_api.Log.GravaLog("Conectando ao banco: [Data Source=" + host + ";Initial Catalog=" + banco + ";User Id=" + usuario + "]");
+					try {
+						Conexao = new System.Data.SqlClient.SqlConnection(conn2);
+					} catch (Exception e1) {
+						if (log != null) log.WriteLine("Exception Conn.Open() Resumido: " + e1.Message);
+						if (log != null) log.WriteLine("Exception Conn.Open() Completo: " + e1.StackTrace);
+					}
+					break;
+				case 'F':
+                    conn2 = string.Format("Database={0};User={1};Password={2}", banco, usuario, senha);
+                    break;
+				case 'O':
+					conn2 = string.Format("Data Source={0};User Id={1};Password={2};",banco, usuario,senha);
+                    MDFeApollo_api.Log.GravaLog("Conectando ao banco: [Data Source=" + banco + ";User Id=" + usuario + "]");
+                    try {
+						Conexao = new System.Data.OracleClient.OracleConnection (conn2);
+					} catch (Exception e1) {
+						if (log != null) log.WriteLine("Exception Conn.Open() Resumido: " + e1.Message);
+						if (log != null) log.WriteLine("Exception Conn.Open() Completo: " + e1.StackTrace);
+					}
+					break;
+                
+				case 'I':
+
+					string informixDIR = System.Environment.GetEnvironmentVariable("INFORMIXDIR");
+					
+					if (informixDIR == null)
+					{
+						if (Directory.Exists(@"C:\IBM\INFORMIX\Client-SDK"))
+						{
+							informixDIR = @"C:\IBM\INFORMIX\Client-SDK";
+						}
+						else if (Directory.Exists(@"C:\IBM\INFORMIX"))
+						{
+							informixDIR = @"C:\IBM\INFORMIX";
+						}
+						else if (Directory.Exists(@"C:\Arquivos de programas\IBM\Informix\Client-SDK"))
+						{
+							informixDIR = @"C:\Arquivos de programas\IBM\Informix\Client-SDK";
+						}
+                        else if (Directory.Exists(@"C:\Program Files\IBM\Informix\Client-SDK"))
+                        {
+                            informixDIR = @"C:\Program Files\IBM\Informix\Client-SDK";
+                        }
+                    }
+
+					if (informixDIR == null)
+						throw new Exception("Variavel INFORMIXDIR nao definida.\r\n" +
+"Verifique se o SDK esta instalando em:\r\n" +
+@"C:\IBM\INFORMIX ou" + "\r\n" +
+@"C:\IBM\INFORMIX\Client-SDK ou" + "\r\n" +
+@"C:\Program Files\IBM\Informix\Client-SDK ou" + "\r\n" +
+@"C:\Arquivos de programas\IBM\Informix\Client-SDK");
+
+					System.Environment.SetEnvironmentVariable("INFORMIXDIR",informixDIR,EnvironmentVariableTarget.Process);
+					
+				try
+				{
+					string pathVar = System.Environment.GetEnvironmentVariable("PATH");
+					if (!pathVar.Contains("INFORMIXDIR"))
+						System.Environment.SetEnvironmentVariable("PATH",pathVar + ";" + informixDIR + @"\bin",EnvironmentVariableTarget.Process);
+				}
+				catch (System.Exception ex)
+				{
+					System.Console.WriteLine(ex.Message);
+				}
+
+                    prefixo = "IBM.Data.Informix";
+					conn2 = string.Format("Server={0};Database={1};Client_Locale=en_us.8859-1;User Id={2};Password={3}", 
+						host, banco, usuario, senha);
+					break;
+			}
+
+            Conexao.Open();
+            if (log != null) lock (log) { log.WriteLine("conexao OK"); }
+		}
+
+	}
+}
