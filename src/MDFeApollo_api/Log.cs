@@ -46,7 +46,7 @@ namespace MDFeApollo_api
         
         public static void AbreLog(String cnpj, String msg)
         {
-            string path = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase)).LocalPath;
+            string path = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
             Directory.SetCurrentDirectory(path);
 

@@ -112,5 +112,12 @@ namespace MDFe.Apollo
             if (log != null) lock (log) { log.WriteLine("conexao OK"); }
 		}
 
+        //conecta sem arquivo de log e retorna a conexão aberta
+        public static DbConnection Conecta(String tipo, String host, String banco, String usuario, String senha)
+        {
+            Conecta(tipo, host, banco, usuario, senha, null);
+            return Conexao;
+        }
+
 	}
 }

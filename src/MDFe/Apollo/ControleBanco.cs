@@ -26,7 +26,7 @@ namespace MDFe.Apollo
         {
             try
             {
-                string pasta = new Uri(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase)).LocalPath;
+                string pasta = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
                 IniFileApi ini = new IniFileApi(pasta, @"MDF-e.ini");
 
@@ -59,7 +59,7 @@ namespace MDFe.Apollo
         {
             MDFeApollo_api.Log.GravaLog("GravaDadosConexao()");
 
-            string pasta = new Uri(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase)).LocalPath;
+            string pasta = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
             if (dados == null)
                 dados = dadosBD;
@@ -111,16 +111,16 @@ namespace MDFe.Apollo
                 switch (dadosBD.TipoBD)
                 {
                     case 1: //FIREBIRD
-                        dbConnectionDMS = bancodados.BancoDados.Conecta("F", dadosBD.Host, dadosBD.Database, dadosBD.Usuario, dadosBD.Senha);
+                        dbConnectionDMS = BancoDados.Conecta("F", dadosBD.Host, dadosBD.Database, dadosBD.Usuario, dadosBD.Senha);
                         break;
                     case 2: //INFORMIX
-                        dbConnectionDMS = bancodados.BancoDados.Conecta("I", dadosBD.Host, dadosBD.Database, dadosBD.Usuario, dadosBD.Senha);
+                        dbConnectionDMS = BancoDados.Conecta("I", dadosBD.Host, dadosBD.Database, dadosBD.Usuario, dadosBD.Senha);
                         break;
                     case 3: //ORACLE
-                        dbConnectionDMS = bancodados.BancoDados.Conecta("O", dadosBD.Host, dadosBD.Database, dadosBD.Usuario, dadosBD.Senha);
+                        dbConnectionDMS = BancoDados.Conecta("O", dadosBD.Host, dadosBD.Database, dadosBD.Usuario, dadosBD.Senha);
                         break;
                     case 4: //SQL_SERVER
-                        dbConnectionDMS = bancodados.BancoDados.Conecta("S", dadosBD.Host, dadosBD.Database, dadosBD.Usuario, dadosBD.Senha);
+                        dbConnectionDMS = BancoDados.Conecta("S", dadosBD.Host, dadosBD.Database, dadosBD.Usuario, dadosBD.Senha);
                         break;
                  }
 

@@ -3,20 +3,20 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
 using System.Data.OracleClient;
-using MDFe.Evmeria;
+using MDFe.Apollo;
 using System.Data.Common;
 using System.Xml;
-using MDFeJalvilio;
-using MDFeJalvilio.Entidades;
+using MDFeApollo_api;
+using MDFeApollo_api.Entidades;
 
-namespace Jalvilio
+namespace Apollo_api
 {
     /// <summary>
     /// Static entry points used by the web services. Every public query opens its own connection
     /// with the stored settings, closes it before returning, and returns either XML text, an error
     /// message or null.
     /// </summary>
-    public static class EvmeriaWeb
+    public static class ApolloWeb
     {
         /// <summary>
         /// Grava dados de conexão com o banco de dados 
