@@ -123,9 +123,8 @@ namespace Apollo_api
             catch (Exception ex)
             {
                 Log.GravaLog("ERRO InicializaConexaoBanco(): " + ex.ToString());
-                // Closes any half-opened connection. msgErro is not updated here, so on this path
-                // callers only get the failure flag.
-                FinalizaConexaoBanco(ex.ToString());
+                // Closes any half-opened connection and gives callers the message for the user.
+                msgErro = FinalizaConexaoBanco(ex.ToString());
                 return false;
             }
         }
@@ -136,7 +135,7 @@ namespace Apollo_api
         /// </summary>
         /// <param name="Erro"></param>
 
-        private static void FinalizaConexaoBanco(string Erro)
+        private static string FinalizaConexaoBanco(string Erro)
         {
             // Closing is skipped when no connection object was ever created. This method is called
             // on both the success and the failure paths.
@@ -167,6 +166,7 @@ namespace Apollo_api
 
                 Erro = "Erro na conexão!\n\n" + Erro;
             }
+            return Erro;
         }
 
         /// <summary>

@@ -45,6 +45,7 @@ namespace MDFe.Apollo
 					break;
 				case 'F':
                     conn2 = string.Format("Database={0};User={1};Password={2}", banco, usuario, senha);
+                    Conexao = new FirebirdSql.Data.FirebirdClient.FbConnection(conn2);
                     break;
 				case 'O':
 					conn2 = string.Format("Data Source={0};User Id={1};Password={2};",banco, usuario,senha);
@@ -105,6 +106,9 @@ namespace MDFe.Apollo
                     prefixo = "IBM.Data.Informix";
 					conn2 = string.Format("Server={0};Database={1};Client_Locale=en_us.8859-1;User Id={2};Password={3}", 
 						host, banco, usuario, senha);
+					Fabrica = DbProviderFactories.GetFactory(prefixo);
+					Conexao = Fabrica.CreateConnection();
+					Conexao.ConnectionString = conn2;
 					break;
 			}
 
