@@ -30,7 +30,7 @@ http {
   }
 }
 CONF
-# MONO_MANAGED_WATCHER=disabled: each call rewrites Web.config (Log.AbreLog), which must not restart the application.
+# MONO_MANAGED_WATCHER=disabled: the first call of each day rewrites Web.config (Log.AbreLog), which must not restart the application.
 MONO_IOMAP=all MONO_MANAGED_WATCHER=disabled fastcgi-mono-server4 --applications=/:"$web" --socket=unix:"$run/fastcgi.sock" &
 trap 'kill $!' EXIT
 nginx -c "$run/nginx.conf"

@@ -22,6 +22,12 @@ namespace MDFeApollo_api.Tests
                 string hoje = DateTime.Now.ToString("yyyyMMdd");
                 Assert.Contains("teste", File.ReadAllText(Path.Combine(Pasta, "log_12345678000199", "mdfe_Apollo_api_12345678000199_" + hoje + ".log")));
                 Assert.Contains("System.Net.trace." + hoje + ".log", File.ReadAllText(webConfig));
+
+                DateTime gravado = new DateTime(2000, 1, 1);
+                File.SetLastWriteTime(webConfig, gravado);
+                Log.AbreLog("12345678000199", "");
+                Log.Fecha();
+                Assert.Equal(gravado, File.GetLastWriteTime(webConfig));
                 Assert.Equal(1, Log.versaoMDFe());
                 Assert.Equal("v1.1 ", Log.versaoMDFeTela());
             }

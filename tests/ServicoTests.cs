@@ -1,6 +1,7 @@
 using System;
 using System.Data.Common;
 using System.IO;
+using System.Threading;
 using Apollo_api;
 using FirebirdSql.Data.FirebirdClient;
 using MDFe.Apollo;
@@ -83,8 +84,11 @@ namespace MDFeApollo_api.Tests
             DadosConexao.DadosBD dados = ControleBanco.dadosBD;
             dados.DLL = "fbclient";
             dados.Host = "servidor";
+            string xml = DadosConexao.Serializa(dados);
+            ControleBanco.dadosBD = new DadosConexao.DadosBD();
+            File.Delete(Ini);
 
-            Assert.Equal("", servico.GravaDadosConexao(Cnpj, DadosConexao.Serializa(dados)));
+            Assert.Equal("", servico.GravaDadosConexao(Cnpj, xml));
 
             ControleBanco.dadosBD = new DadosConexao.DadosBD();
             Assert.True(ControleBanco.LeDadosConexao(ref erro));
@@ -145,6 +149,10 @@ namespace MDFeApollo_api.Tests
             Assert.Contains("<cpf_cnpj_dest>44555666000177</cpf_cnpj_dest>", xml);
             Assert.DoesNotContain("CHAVE151", xml);
             Assert.DoesNotContain("CHAVE300", xml);
+
+            Assert.Contains("CHAVE150", servico.SelecionaNFe(Cnpj, "1", 0, 0, "01/03/2026", "05/03/2026"));
+            Assert.DoesNotContain("CHAVE150", servico.SelecionaNFe(Cnpj, "1", 0, 0, "06/03/2026", "  /  /    "));
+            Assert.DoesNotContain("CHAVE150", servico.SelecionaNFe(Cnpj, "1", 0, 0, "", "04/03/2026"));
         }
 
         [Fact]
@@ -162,7 +170,9 @@ namespace MDFeApollo_api.Tests
             Executa("alter table MDFENFE drop VALOR", "alter table MDFENFE add VALOR integer",
                 "alter table MDFE drop VCARGA", "alter table MDFE add VCARGA integer",
                 "alter table MDFE drop QCARGA", "alter table MDFE add QCARGA integer",
-                "alter table MDFEVALEPED drop VVALEPED", "alter table MDFEVALEPED add VVALEPED integer");
+                "alter table MDFEVALEPED drop VVALEPED", "alter table MDFEVALEPED add VVALEPED integer",
+                "delete from MDFENFE", "delete from MDFE", "delete from MDFEVALEPED",
+                "insert into MDFENFE values (1, 990)", "insert into MDFE values (1, 1500, 12)", "insert into MDFEVALEPED values (1, 35)");
             string erro = "";
             Assert.True(ControleBanco.AbreConexao(ref erro));
 
@@ -175,6 +185,36 @@ namespace MDFeApollo_api.Tests
             Assert.Equal("13,-2", Executa(string.Format(escala, "MDFE", "VCARGA")));
             Assert.Equal("11,-4", Executa(string.Format(escala, "MDFE", "QCARGA")));
             Assert.Equal("13,-2", Executa(string.Format(escala, "MDFEVALEPED", "VVALEPED")));
+            Assert.Equal(990m, Executa("select VALOR from MDFENFE"));
+            Assert.Equal("1500.00 12.0000", Executa("select VCARGA || ' ' || QCARGA from MDFE"));
+            Assert.Equal(35m, Executa("select VVALEPED from MDFEVALEPED"));
+        }
+
+        [Fact]
+        public void ChamadasAoMesmoTempoNaoFechamOLogNemAConexaoUmaDaOutra()
+        {
+            ManualResetEventSlim abriu = new ManualResetEventSlim(), outraTerminou = new ManualResetEventSlim();
+            Exception falha = null;
+            Thread esta = new Thread(() =>
+            {
+                string erro = "";
+                Log.AbreLog(Cnpj, "");
+                ControleBanco.AbreConexao(ref erro);
+                abriu.Set();
+                outraTerminou.Wait();
+                try { ApolloWeb.AcertaCasasDecimais(); } catch (Exception e) { falha = e; }
+                ControleBanco.fechaConexao();
+                Log.GravaFecha("fim desta chamada");
+            });
+            esta.Start();
+            abriu.Wait();
+            Assert.Contains("SAO PAULO", servico.SelecionaMunicipiosUF("SP"));
+            outraTerminou.Set();
+            esta.Join();
+
+            Assert.Null(falha);
+            string pasta = Path.GetDirectoryName(Ini);
+            Assert.Contains("fim desta chamada", File.ReadAllText(Path.Combine(pasta, "log_" + Cnpj, "mdfe_Apollo_api_" + Cnpj + "_" + DateTime.Now.ToString("yyyyMMdd") + ".log")));
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Data.OracleClient;
 using MDFe.Apollo;
 using System.Data.Common;
 using System.Xml;
+using System.Globalization;
 using MDFeApollo_api;
 using MDFeApollo_api.Entidades;
 
@@ -29,14 +30,14 @@ namespace Apollo_api
             Log.AbreLog(cnpj, "ConexaoGravaDadosBD()");
             Log.GravaLog("Envelope XML recebido");
             string msgErro = "";
-            // The connection is opened from the settings already stored, before the new XML is
-            // read. If the stored settings cannot be read or used, the new settings are never
-            // saved, and the caller gets the connection message instead.
+            // The connection is tried with the settings already stored, before the new XML is
+            // read, and closed again. If the stored settings cannot be read or used (first setup,
+            // or settings that no longer work), this is only logged and the new settings are saved.
             if (!InicializaConexaoBanco(ref msgErro))
             {
                 Log.GravaLog("Erro ao abrir conexão: " + msgErro);
-                return msgErro;
             }
+            FinalizaConexaoBanco("");
 
             try
             {
@@ -507,8 +508,7 @@ namespace Apollo_api
                     if (DataEmisFin.Replace("/", "").Trim() != "")
                         sqlDataFin = "cast('" + EscapaSql(DataEmisFin.Substring(0, 2)) + "-" + EscapaSql(DataEmisFin.Substring(3, 2)) + "-" + EscapaSql(DataEmisFin.Substring(6, 4)) + "' as datetime)";
                 }
-                // Only database types 3 and 4 build a date literal. For the other types sqlDataIni
-                // and sqlDataFin stay empty.
+                // Types 3 and 4 build a date literal, types 1 and 2 take the date as a parameter.
                 if (ControleBanco.dadosBD.TipoBD == 3)
                 {
                     if (DataEmisIni.Replace("/", "").Trim() != "")
@@ -516,6 +516,14 @@ namespace Apollo_api
 
                     if (DataEmisFin.Replace("/", "").Trim() != "")
                         sqlDataFin = "to_date('" + EscapaSql(DataEmisFin) + "', 'dd/MM/yyyy')";
+                }
+                if (ControleBanco.dadosBD.TipoBD == 1 || ControleBanco.dadosBD.TipoBD == 2)
+                {
+                    if (DataEmisIni.Replace("/", "").Trim() != "")
+                        sqlDataIni = ParametroData(oCommand, DataEmisIni);
+
+                    if (DataEmisFin.Replace("/", "").Trim() != "")
+                        sqlDataFin = ParametroData(oCommand, DataEmisFin);
                 }
 
                 oCommand.Connection = BancoDados.Conexao;
@@ -625,8 +633,8 @@ namespace Apollo_api
         /// </summary>
         public static void AcertaCasasDecimais()
         {
-            // This method uses the connection that is already open in BancoDados and never opens
-            // or closes it. It also reads Firebird system tables (RDB$), so it only applies to the
+            // This method uses the connection that is already open in BancoDados on this thread and
+            // never opens or closes it. It also reads Firebird system tables (RDB$), so it only applies to the
             // Firebird database.
             DbCommand oCmd;
             DbDataReader oDatR;
@@ -645,16 +653,26 @@ namespace Apollo_api
             // When the column is not found, nothing is changed.
             if (oDatR.Read())
             {
-                // Scale 0 means the column holds only whole numbers. It is dropped and re-created
-                // as NUMERIC(13,2), which holds up to 11 integer digits and 2 decimals. Values
-                // stored in the old column are not carried over.
+                // Scale 0 means the column holds only whole numbers. It is renamed, re-created
+                // as NUMERIC(13,2), which holds up to 11 integer digits and 2 decimals, filled
+                // with the old values, and the old column is dropped. The reader is closed first,
+                // as the same command runs the changes.
                 if (oDatR.GetInt32(2) == 0)
                 {
-                    string sqlCmd = "ALTER TABLE MDFENFE drop VALOR";
+                    oDatR.Close();
+                    string sqlCmd = "ALTER TABLE MDFENFE ALTER VALOR TO VALOR_ANTIGO";
                     oCmd.CommandText = sqlCmd;
                     oCmd.ExecuteNonQuery();
 
                     sqlCmd = "ALTER TABLE MDFENFE ADD VALOR NUMERIC (13, 2)";
+                    oCmd.CommandText = sqlCmd;
+                    oCmd.ExecuteNonQuery();
+
+                    sqlCmd = "UPDATE MDFENFE SET VALOR = VALOR_ANTIGO";
+                    oCmd.CommandText = sqlCmd;
+                    oCmd.ExecuteNonQuery();
+
+                    sqlCmd = "ALTER TABLE MDFENFE drop VALOR_ANTIGO";
                     oCmd.CommandText = sqlCmd;
                     oCmd.ExecuteNonQuery();
                 }
@@ -677,11 +695,20 @@ namespace Apollo_api
                 // NUMERIC(13,2).
                 if (oDatR.GetInt32(2) == 0)
                 {
-                    string sqlCmd = "ALTER TABLE MDFE drop VCARGA";
+                    oDatR.Close();
+                    string sqlCmd = "ALTER TABLE MDFE ALTER VCARGA TO VCARGA_ANTIGO";
                     oCmd.CommandText = sqlCmd;
                     oCmd.ExecuteNonQuery();
 
                     sqlCmd = "ALTER TABLE MDFE ADD VCARGA NUMERIC (13, 2)";
+                    oCmd.CommandText = sqlCmd;
+                    oCmd.ExecuteNonQuery();
+
+                    sqlCmd = "UPDATE MDFE SET VCARGA = VCARGA_ANTIGO";
+                    oCmd.CommandText = sqlCmd;
+                    oCmd.ExecuteNonQuery();
+
+                    sqlCmd = "ALTER TABLE MDFE drop VCARGA_ANTIGO";
                     oCmd.CommandText = sqlCmd;
                     oCmd.ExecuteNonQuery();
                 }
@@ -702,11 +729,20 @@ namespace Apollo_api
                 // digits.
                 if (oDatR.GetInt32(2) == 0)
                 {
-                    string sqlCmd = "ALTER TABLE MDFE drop QCARGA";
+                    oDatR.Close();
+                    string sqlCmd = "ALTER TABLE MDFE ALTER QCARGA TO QCARGA_ANTIGO";
                     oCmd.CommandText = sqlCmd;
                     oCmd.ExecuteNonQuery();
 
                     sqlCmd = "ALTER TABLE MDFE ADD QCARGA NUMERIC (11, 4)";
+                    oCmd.CommandText = sqlCmd;
+                    oCmd.ExecuteNonQuery();
+
+                    sqlCmd = "UPDATE MDFE SET QCARGA = QCARGA_ANTIGO";
+                    oCmd.CommandText = sqlCmd;
+                    oCmd.ExecuteNonQuery();
+
+                    sqlCmd = "ALTER TABLE MDFE drop QCARGA_ANTIGO";
                     oCmd.CommandText = sqlCmd;
                     oCmd.ExecuteNonQuery();
                 }
@@ -726,16 +762,36 @@ namespace Apollo_api
                 // VVALEPED follows the same rule and becomes NUMERIC(13,2).
                 if (oDatR.GetInt32(2) == 0)
                 {
-                    string sqlCmd = "ALTER TABLE MDFEVALEPED drop VVALEPED";
+                    oDatR.Close();
+                    string sqlCmd = "ALTER TABLE MDFEVALEPED ALTER VVALEPED TO VVALEPED_ANTIGO";
                     oCmd.CommandText = sqlCmd;
                     oCmd.ExecuteNonQuery();
 
                     sqlCmd = "ALTER TABLE MDFEVALEPED ADD VVALEPED NUMERIC (13, 2)";
                     oCmd.CommandText = sqlCmd;
                     oCmd.ExecuteNonQuery();
+
+                    sqlCmd = "UPDATE MDFEVALEPED SET VVALEPED = VVALEPED_ANTIGO";
+                    oCmd.CommandText = sqlCmd;
+                    oCmd.ExecuteNonQuery();
+
+                    sqlCmd = "ALTER TABLE MDFEVALEPED drop VVALEPED_ANTIGO";
+                    oCmd.CommandText = sqlCmd;
+                    oCmd.ExecuteNonQuery();
                 }
             }
             oDatR.Close();
+        }
+
+        /// <summary>
+        /// Acrescenta a data (dd/MM/yyyy) como parâmetro do comando e retorna o seu marcador
+        /// </summary>
+        private static string ParametroData(DbCommand comando, string data)
+        {
+            DbParameter parametro = comando.CreateParameter();
+            parametro.Value = DateTime.ParseExact(data, "dd/MM/yyyy", CultureInfo.InvariantCulture);
+            comando.Parameters.Add(parametro);
+            return "?";
         }
 
         /// <summary>

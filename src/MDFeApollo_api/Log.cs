@@ -11,7 +11,8 @@ namespace MDFeApollo_api
 {
     public class Log
     {
-        public static StreamWriter log = null;
+        //um por thread: chamadas simultâneas ao serviço não fecham o log uma da outra
+        [ThreadStatic] public static StreamWriter log = null;
 
         public static int CANCELAMENTO = 110111;
         public static int ENCERRAMENTO = 110112;
@@ -46,6 +47,9 @@ namespace MDFeApollo_api
         
         public static void AbreLog(String cnpj, String msg)
         {
+            //fecha o log que uma chamada anterior deixou aberto
+            Fecha();
+
             string path = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
             Directory.SetCurrentDirectory(path);
@@ -76,8 +80,8 @@ namespace MDFeApollo_api
             /*
              VERIFICA SE O ARQUIVO DE MSG DE COMUNICAÇÃO TEM O SEU CONFIG ATUALIZADO, CASO SIM, NÃO É FEITO A GRAVAÇÃO DO ARQUIVO 
              */            
-            string nomeArquivoComunicacao = "System.Net.trace_Apollo_api" + DateTime.Now.ToString("yyyyMMdd") + ".log";
-            string pathNomeArquivoComunicacao = pastaLog + "\\" + nomeArquivoComunicacao;
+            string nomeArquivoComunicacao = "System.Net.trace." + DateTime.Now.ToString("yyyyMMdd") + ".log";
+            string pathNomeArquivoComunicacao = @"..\" + nomeArquivoComunicacao;
             if (!File.Exists(pathNomeArquivoComunicacao))
             {
                 try
@@ -85,12 +89,16 @@ namespace MDFeApollo_api
                     // Open the stream and read it back.
                     StreamReader fs = new StreamReader(@"..\Web.config");
                     string s = fs.ReadToEnd();
-					s = Regex.Replace(s, @"System.Net.trace\.........\.log", "System.Net.trace." + DateTime.Now.ToString("yyyyMMdd") + ".log");
+					string atualizado = Regex.Replace(s, @"System.Net.trace\.........\.log", "System.Net.trace." + DateTime.Now.ToString("yyyyMMdd") + ".log");
                     fs.Close();
 
-					StreamWriter fw = new StreamWriter(@"..\Web.config");
-					fw.Write(s);
-					fw.Close();
+					//só grava quando a data muda: cada gravação do Web.config reinicia a aplicação
+					if (atualizado != s)
+					{
+						StreamWriter fw = new StreamWriter(@"..\Web.config");
+						fw.Write(atualizado);
+						fw.Close();
+					}
                 }
                 catch (Exception e)
                 {

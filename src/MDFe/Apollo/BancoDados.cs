@@ -13,8 +13,9 @@ namespace MDFe.Apollo
 	{
 		//*********** PROPERTIES ***********
 
-		public static DbProviderFactory Fabrica { get; set; }
-		public static DbConnection Conexao { get; set; }
+		//uma por thread: chamadas simultâneas ao serviço não trocam nem fecham a conexão uma da outra
+		[field: ThreadStatic] public static DbProviderFactory Fabrica { get; set; }
+		[field: ThreadStatic] public static DbConnection Conexao { get; set; }
 
 		//***********************************************************
 		//*** Conecta á base de dados ***********************************
@@ -41,6 +42,7 @@ namespace MDFe.Apollo
 					} catch (Exception e1) {
 						if (log != null) log.WriteLine("Exception Conn.Open() Resumido: " + e1.Message);
 						if (log != null) log.WriteLine("Exception Conn.Open() Completo: " + e1.StackTrace);
+						throw;
 					}
 					break;
 				case 'F':
@@ -55,6 +57,7 @@ namespace MDFe.Apollo
 					} catch (Exception e1) {
 						if (log != null) log.WriteLine("Exception Conn.Open() Resumido: " + e1.Message);
 						if (log != null) log.WriteLine("Exception Conn.Open() Completo: " + e1.StackTrace);
+						throw;
 					}
 					break;
                 
@@ -95,7 +98,7 @@ namespace MDFe.Apollo
 				try
 				{
 					string pathVar = System.Environment.GetEnvironmentVariable("PATH");
-					if (!pathVar.Contains("INFORMIXDIR"))
+					if (!pathVar.Contains(informixDIR + @"\bin"))
 						System.Environment.SetEnvironmentVariable("PATH",pathVar + ";" + informixDIR + @"\bin",EnvironmentVariableTarget.Process);
 				}
 				catch (System.Exception ex)
