@@ -498,7 +498,7 @@ namespace Apollo_api
                 oCommand = BancoDados.Conexao.CreateCommand();
 
                 string sqlDataIni = "", sqlDataFin = "";
-                if (ControleBanco.dadosBD.TipoBD == 4)
+                if (ControleBanco.dadosBD.TipoBD == Log.SQL_SERVER)
                 {
                     // Removing "/" makes an empty masked date such as "  /  /    " count as no
                     // filter.
@@ -508,8 +508,8 @@ namespace Apollo_api
                     if (DataEmisFin.Replace("/", "").Trim() != "")
                         sqlDataFin = "cast('" + EscapaSql(DataEmisFin.Substring(0, 2)) + "-" + EscapaSql(DataEmisFin.Substring(3, 2)) + "-" + EscapaSql(DataEmisFin.Substring(6, 4)) + "' as datetime)";
                 }
-                // Types 3 and 4 build a date literal, types 1 and 2 take the date as a parameter.
-                if (ControleBanco.dadosBD.TipoBD == 3)
+                // SQL Server and Oracle build a date literal, Firebird and Informix take the date as a parameter.
+                if (ControleBanco.dadosBD.TipoBD == Log.ORACLE)
                 {
                     if (DataEmisIni.Replace("/", "").Trim() != "")
                         sqlDataIni = "to_date('" + EscapaSql(DataEmisIni) + "', 'dd/MM/yyyy')";
@@ -517,7 +517,7 @@ namespace Apollo_api
                     if (DataEmisFin.Replace("/", "").Trim() != "")
                         sqlDataFin = "to_date('" + EscapaSql(DataEmisFin) + "', 'dd/MM/yyyy')";
                 }
-                if (ControleBanco.dadosBD.TipoBD == 1 || ControleBanco.dadosBD.TipoBD == 2)
+                if (ControleBanco.dadosBD.TipoBD == Log.FIREBIRD || ControleBanco.dadosBD.TipoBD == Log.INFORMIX)
                 {
                     if (DataEmisIni.Replace("/", "").Trim() != "")
                         sqlDataIni = ParametroData(oCommand, DataEmisIni);
