@@ -273,7 +273,7 @@ namespace Apollo_api
 
                 FinalizaConexaoBanco("");
 
-                return xmlDoc.InnerXml.ToString();
+                return xmlDoc.InnerXml;
             }
             catch (Exception ex)
             {
@@ -348,7 +348,7 @@ namespace Apollo_api
 
                 FinalizaConexaoBanco("");
 
-                return xmlDoc.InnerXml.ToString();
+                return xmlDoc.InnerXml;
             }
             catch (Exception ex)
             {
@@ -459,7 +459,7 @@ namespace Apollo_api
 
                 FinalizaConexaoBanco("");
 
-                return xmlDoc.InnerXml.ToString();
+                return xmlDoc.InnerXml;
             }
             catch (Exception ex)
             {
@@ -618,7 +618,7 @@ namespace Apollo_api
 
                 FinalizaConexaoBanco("");
 
-                return xmlDoc.InnerXml.ToString();
+                return xmlDoc.InnerXml;
             }
             catch (Exception ex)
             {
