@@ -29,16 +29,16 @@ namespace MDFe.Apollo
 			Fabrica = null;
 			
 			string prefixo = "?";
-			string conn2 = "?";
+			string stringConexao = "?";
 
 			switch (tipo[0])
 			{
                 case 'S':
 					prefixo = "System.Data.SqlClient";
-                    conn2 = string.Format("Data Source={0};Initial Catalog={1};User Id={2};Password={3};MultipleActiveResultSets=true", host, banco, usuario, senha);
+                    stringConexao = string.Format("Data Source={0};Initial Catalog={1};User Id={2};Password={3};MultipleActiveResultSets=true", host, banco, usuario, senha);
                     MDFeApollo_api.Log.GravaLog("Conectando ao banco: [Data Source=" + host + ";Initial Catalog=" + banco + ";User Id=" + usuario + "]");
 					try {
-						Conexao = new System.Data.SqlClient.SqlConnection(conn2);
+						Conexao = new System.Data.SqlClient.SqlConnection(stringConexao);
 					} catch (Exception e1) {
 						if (log != null) log.WriteLine("Exception Conn.Open() Resumido: " + e1.Message);
 						if (log != null) log.WriteLine("Exception Conn.Open() Completo: " + e1.StackTrace);
@@ -46,14 +46,14 @@ namespace MDFe.Apollo
 					}
 					break;
 				case 'F':
-                    conn2 = string.Format("Database={0};User={1};Password={2}", banco, usuario, senha);
-                    Conexao = new FirebirdSql.Data.FirebirdClient.FbConnection(conn2);
+                    stringConexao = string.Format("Database={0};User={1};Password={2}", banco, usuario, senha);
+                    Conexao = new FirebirdSql.Data.FirebirdClient.FbConnection(stringConexao);
                     break;
 				case 'O':
-					conn2 = string.Format("Data Source={0};User Id={1};Password={2};",banco, usuario,senha);
+					stringConexao = string.Format("Data Source={0};User Id={1};Password={2};",banco, usuario,senha);
                     MDFeApollo_api.Log.GravaLog("Conectando ao banco: [Data Source=" + banco + ";User Id=" + usuario + "]");
                     try {
-						Conexao = new System.Data.OracleClient.OracleConnection (conn2);
+						Conexao = new System.Data.OracleClient.OracleConnection (stringConexao);
 					} catch (Exception e1) {
 						if (log != null) log.WriteLine("Exception Conn.Open() Resumido: " + e1.Message);
 						if (log != null) log.WriteLine("Exception Conn.Open() Completo: " + e1.StackTrace);
@@ -107,11 +107,11 @@ namespace MDFe.Apollo
 				}
 
                     prefixo = "IBM.Data.Informix";
-					conn2 = string.Format("Server={0};Database={1};Client_Locale=en_us.8859-1;User Id={2};Password={3}", 
+					stringConexao = string.Format("Server={0};Database={1};Client_Locale=en_us.8859-1;User Id={2};Password={3}", 
 						host, banco, usuario, senha);
 					Fabrica = DbProviderFactories.GetFactory(prefixo);
 					Conexao = Fabrica.CreateConnection();
-					Conexao.ConnectionString = conn2;
+					Conexao.ConnectionString = stringConexao;
 					break;
 			}
 

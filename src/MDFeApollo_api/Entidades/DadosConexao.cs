@@ -54,9 +54,9 @@ namespace MDFeApollo_api.Entidades
 
             XmlSerializer serializer = new XmlSerializer(typeof(DadosConexao.DadosBD));
 
-            DadosConexao.DadosBD emitXML = (DadosConexao.DadosBD)serializer.Deserialize(stream);
+            DadosConexao.DadosBD dados = (DadosConexao.DadosBD)serializer.Deserialize(stream);
 
-            return emitXML;
+            return dados;
 
         }
 
@@ -71,9 +71,9 @@ namespace MDFeApollo_api.Entidades
             byte[] buffer = new byte[stream.Length];
             stream.Read(buffer, 0, (int)stream.Length);
 
-            string xmlEmit = System.Text.Encoding.UTF8.GetString(buffer);
+            string xml = System.Text.Encoding.UTF8.GetString(buffer);
 
-            return xmlEmit;
+            return xml;
         }
 
     }
